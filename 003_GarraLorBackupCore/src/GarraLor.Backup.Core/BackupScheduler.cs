@@ -89,7 +89,7 @@ public sealed class BackupScheduler
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 log.Write(Lang.T("[" + due.Job.Name + "] ERROR: " + ex.Message, "[" + due.Job.Name + "] GREŠKA: " + ex.Message));
-                result = new JobRunResult(due.Job.Name, false, BackupResult: null, Array.Empty<DestinationResult>(), ex.Message, TimeSpan.Zero);
+                result = new JobRunResult(due.Job.Name, false, Backup: null, Array.Empty<DestinationResult>(), ex.Message, TimeSpan.Zero);
             }
             states.Record(due.Job.Id, result);
             results.Add(result);

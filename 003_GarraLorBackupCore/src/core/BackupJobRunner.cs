@@ -162,7 +162,7 @@ public sealed class BackupJobRunner
             }
 
             var policy = config.Retention;
-            if (policy.Mode != RetentionMode.Unlimited)
+            if (policy.Mode != RetentionMode.KeepAll)
             {
                 progress?.Report(new ProgressInfo(ProgressStage.Retention, Lang.T($"Removing old backups ({policy.Describe()})", $"Brisanje starih backupa ({policy.Describe()})"), null));
                 var existing = await destination.ListAsync(cancellationToken).ConfigureAwait(false);

@@ -253,3 +253,27 @@ public sealed record ArchiveContents(
     /// <summary>True if the archive was made by Cloud Backup Robot (it carries its marker file).</summary>
     public bool IsCloudBackupRobot { get; init; }
 }
+
+/// <summary>The <c>garralor-backup.json</c> manifest: who made the backup, where, when, and a SHA-256 per .bak.</summary>
+public sealed class BackupManifest
+{
+    public DateTime CreatedUtc { get; init; }
+
+    public string AppVersion { get; init; } = string.Empty;
+
+    public string? JobName { get; init; }
+
+    public string Server { get; init; } = string.Empty;
+
+    public string Machine { get; init; } = string.Empty;
+
+    public string SqlVersion { get; init; } = string.Empty;
+
+    public IReadOnlyList<ManifestDatabase> Databases { get; init; } = [];
+}
+
+/// <summary>One database in the manifest: its .bak entry, size and SHA-256.</summary>
+public sealed record ManifestDatabase(string Name, string Entry, long SizeBytes, string Sha256, DateTime? BackupFinishDate);
+
+/// <summary>One .bak file in the archive; <see cref="Sha256"/> is null when no manifest names it.</summary>
+public sealed record ArchiveDatabase(string DatabaseName, string EntryName, long SizeBytes, string? Sha256);

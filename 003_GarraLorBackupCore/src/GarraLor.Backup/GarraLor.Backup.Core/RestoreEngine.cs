@@ -36,3 +36,54 @@ public sealed record RestoreResult(
     bool ReplacedExisting,
     string? SafetyBackupPath,
     TimeSpan Duration);
+
+public sealed partial class SqlRestoreEngine
+{
+    /// <summary>
+    /// <c>RESTORE DATABASE</c> of the backup set at the header's position, each file moved to its planned path.
+    /// Replacing an existing database first disconnects its users, and opens it to everyone again afterwards,
+    /// also when the restore fails.
+    /// </summary>
+    private static async Task RestoreAsync(SqlConnection connection, string target, string bakPath, BackupHeader header,
+        IReadOnlyList<FileMove> moves, bool replace, Action<int> onPercent, CancellationToken cancellationToken)
+    {
+        async Task AlterAsync(string option, CancellationToken token)
+        {
+            await using var alter = new SqlCommand($"ALTER DATABASE {SqlBackupCommands.QuoteName(target)} SET {option}", connection)
+            {
+                CommandTimeout = 0
+            };
+            await alter.ExecuteNonQueryAsync(token).ConfigureAwait(false);
+        }
+
+        if (replace)
+            await AlterAsync("SINGLE_USER WITH ROLLBACK IMMEDIATE", cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await using var command = new SqlCommand(
+                "RESTORE DATABASE @db FROM DISK = @path WITH FILE = @position, STATS = 5"
+                + string.Concat(moves.Select((_, i) => $", MOVE @logical{i} TO @physical{i}"))
+                + (replace ? ", REPLACE" : string.Empty), connection)
+            {
+                CommandTimeout = 0   // big databases take hours
+            };
+            command.Parameters.AddWithValue("@db", target);
+            command.Parameters.AddWithValue("@path", bakPath);
+            command.Parameters.AddWithValue("@position", header.Position);
+            for (var i = 0; i < moves.Count; i++)
+            {
+                command.Parameters.AddWithValue($"@logical{i}", moves[i].LogicalName);
+                command.Parameters.AddWithValue($"@physical{i}", moves[i].PhysicalPath);
+            }
+
+            await SqlBackupCommands.ExecuteWithProgressAsync(connection, command, onPercent, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        finally
+        {
+            // Not cancelled: the database must not stay closed to its users.
+            if (replace)
+                await AlterAsync("MULTI_USER", CancellationToken.None).ConfigureAwait(false);
+        }
+    }
+}

@@ -110,7 +110,7 @@ public sealed class SqlBackupEngine
         string bakPath = Path.Combine(workPath, BackupNaming.SanitizeFileName(database, "database") + ".bak");
 
         progress?.Report(new ProgressInfo(ProgressStage.BackingUp,
-            Lang.T("Backing up " + database, "Backup baze " + database), Percent: 0, CurrentDatabase: database));
+            Lang.T("Backing up " + database, "Backup baze " + database), Percent: 0, Database: database));
 
         try
         {
@@ -123,8 +123,8 @@ public sealed class SqlBackupEngine
             {
                 progress?.Report(new ProgressInfo(ProgressStage.Verifying,
                     Lang.T("Verifying backup of " + database, "Provjera backupa " + database),
-                    CurrentDatabase: database));
-                await SqlBackupCommands.VerifyAsync(connection, bakPath, overwrite: true, cancellationToken)
+                    Database: database));
+                await SqlBackupCommands.VerifyAsync(connection, bakPath, withChecksum: true, cancellationToken)
                     .ConfigureAwait(false);
             }
 

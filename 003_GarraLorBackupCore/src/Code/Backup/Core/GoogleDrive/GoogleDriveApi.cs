@@ -29,7 +29,7 @@ internal sealed class GoogleDriveApi : IDriveApi
         });
     }
 
-    public async Task<(string Email, string Name)> GetAccountAsync(CancellationToken cancellationToken)
+    public async Task<(string Email, string DisplayName)> GetAccountAsync(CancellationToken cancellationToken)
     {
         var request = _service.About.Get();
         request.Fields = "user(emailAddress,displayName)";
