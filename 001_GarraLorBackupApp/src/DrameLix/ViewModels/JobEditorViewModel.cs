@@ -70,9 +70,9 @@ public sealed partial class DestinationRow : ObservableObject
       Accounts = accounts,
       KeepMode = retention.Mode switch
       {
-        RetentionMode.Last => 1,
-        RetentionMode.Count => 2,
-        RetentionMode.Days => 3,
+        RetentionMode.KeepLast => 1,
+        RetentionMode.KeepCount => 2,
+        RetentionMode.KeepDays => 3,
         _ => 0,
       }
     };

@@ -26,7 +26,7 @@ public sealed partial class ServiceViewModel : ObservableObject
 
   public void Refresh()
   {
-    ServiceController? service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "DrameLix");
+    ServiceController? service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "GarraLorBackup");
     IsInstalled = service is not null;
     Status = service is null
       ? Lang.T(@"The service is not installed", @"Servis nije instaliran")
@@ -81,8 +81,8 @@ public sealed partial class ServiceViewModel : ObservableObject
 
   [RelayCommand]
   private void Install() => RunElevated("service install --all-local", Lang.T(
-    "Install the GarraLor Backup service?\n\nWindows will ask for administrator permission. The service is copied to Program Files, runs as NT SERVICE\\DrameLix and gets the sysadmin role on the local SQL Servers so it can make backups.",
-    "Instalirati servis GarraLor Backup?\n\nWindows će tražiti administratorsku dozvolu. Servis se kopira u Program Files, radi kao račun NT SERVICE\\DrameLix i na lokalnim SQL Serverima dobiva ulogu sysadmin kako bi mogao raditi backup."));
+    "Install the GarraLor Backup service?\n\nWindows will ask for administrator permission. The service is copied to Program Files, runs as NT SERVICE\\GarraLorBackup and gets the sysadmin role on the local SQL Servers so it can make backups.",
+    "Instalirati servis GarraLor Backup?\n\nWindows će tražiti administratorsku dozvolu. Servis se kopira u Program Files, radi kao račun NT SERVICE\\GarraLorBackup i na lokalnim SQL Serverima dobiva ulogu sysadmin kako bi mogao raditi backup."));
 
   [RelayCommand]
   private void Uninstall() => RunElevated("service uninstall", Lang.T(

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -21,7 +22,7 @@ public sealed class ClientRow
     public string Owner => string.Join(", ", Group.Owners);
 
     public string Details =>
-        $"{Lang.Backups(Group.Backups.Count)} · {Dialogs.Size(Group.TotalBytes)} · {Owner}";
+        $"{Lang.Backups(Group.Backups.Count)} · {Lang.Size(Group.TotalBytes)} · {Owner}";
 
     // 0 = up to two days, 1 = up to a week, 2 = older.
     public int AgeLevel
@@ -61,7 +62,80 @@ public sealed class DriveBackupRow
 
     public string Date => Lang.When(Backup.Timestamp);
 
-    public string Size => Dialogs.Size(Backup.File.SizeBytes);
+    public string Size => Lang.Size(Backup.File.SizeBytes);
 
     public string FileName => Backup.File.Name;
+}
+
+/// <summary>
+/// The Google Drive tab: the linked accounts, the OAuth client, linking and removing an account.
+/// </summary>
+public partial class AccountsViewModel : ObservableObject
+{
+    private readonly GoogleAccounts _accounts = new();
+
+    public ObservableCollection<GoogleAccount> Accounts { get; } = new();
+
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(RemoveCommand))]
+    private GoogleAccount? _selected;
+
+    [ObservableProperty] private bool _isClientConfigured;
+
+    [ObservableProperty] private string? _message;
+
+    public void Refresh()
+    {
+        Accounts.Clear();
+        foreach (var account in _accounts.List())
+            Accounts.Add(account);
+        Selected = Accounts.FirstOrDefault();
+        IsClientConfigured = _accounts.IsClientConfigured;
+    }
+
+    [RelayCommand]
+    private void ChooseClientFile()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Filter = "OAuth (*.json)|*.json",
+            Title = Lang.T("OAuth client file from Google Cloud Console", "OAuth datoteka iz Google Cloud Consolea")
+        };
+        if (dialog.ShowDialog() != true) return;
+        try
+        {
+            _accounts.ConfigureClient(dialog.FileName);
+            Message = null;
+        }
+        catch (BackupException e) { Message = e.Message; }
+        Refresh();
+    }
+
+    [RelayCommand]
+    private async Task LinkAsync()
+    {
+        Message = Lang.T("Sign in to Google in the browser...", "Prijavi se u Google u pregledniku...");
+        try
+        {
+            var account = await _accounts.LinkAsync(CancellationToken.None);
+            Message = Lang.T($"Google account {account.Email} is linked.", $"Google račun {account.Email} je povezan.");
+        }
+        catch (Exception e) when (e is BackupException or Google.GoogleApiException or System.Net.Http.HttpRequestException)
+        {
+            Message = e.Message;
+        }
+        Refresh();
+    }
+
+    [RelayCommand(CanExecute = nameof(HasSelection))]
+    private void Remove()
+    {
+        var account = Selected!;
+        if (!Dialogs.Confirm(Lang.T($"Remove Google account {account.Email}?\n\nBackups on Google Drive stay.",
+                $"Ukloniti Google račun {account.Email}?\n\nBackupi na Google Driveu ostaju."), "GarraLor Backup")) return;
+        _accounts.Remove(account.Id);
+        Refresh();
+    }
+
+    private bool HasSelection() => Selected is not null;
 }

@@ -129,7 +129,7 @@ public partial class App : System.Windows.Application
         try
         {
             return System.ServiceProcess.ServiceController.GetServices()
-                .Any(s => s.ServiceName == "DrameLix");
+                .Any(s => s.ServiceName == "GarraLorBackup");
         }
         catch (InvalidOperationException) { return false; }
     }

@@ -13,7 +13,7 @@ public static class DriveBackupCatalog
     // shared with — the Drive id decides, so it shows up once.
     public static async Task<IReadOnlyList<DriveBackupGroup>> LoadAsync(
         IReadOnlyList<(GoogleAccount account, IDriveApi api)> sources,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var found = new List<DriveBackup>();
         foreach (var (account, api) in sources)
@@ -55,7 +55,7 @@ public static class DriveBackupCatalog
         string fileId,
         string localFolder,
         IProgress<ProgressInfo>? progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         foreach (var (_, api) in sources)
         {

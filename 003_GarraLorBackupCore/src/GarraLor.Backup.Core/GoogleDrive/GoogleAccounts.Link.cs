@@ -109,7 +109,7 @@ public sealed partial class GoogleAccounts
     //
     // Example: `var api = await accounts.ConnectAsync(account, cancellationToken);`
     //     -> api.ListZipsAsync() lists only that account's zips
-    public async Task<IDriveApi> ConnectAsync(GoogleAccount account, CancellationToken cancellationToken)
+    public async Task<IDriveApi> ConnectAsync(GoogleAccount account, CancellationToken cancellationToken = default)
     {
         var store = new ProtectedFileDataStore(TokenFolder(account.Id));
         var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
@@ -127,7 +127,7 @@ public sealed partial class GoogleAccounts
     }
 
     public async Task<IReadOnlyList<(GoogleAccount account, IDriveApi api)>> ConnectAllAsync(
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var result = new List<(GoogleAccount, IDriveApi)>();
         foreach (var account in List())

@@ -204,7 +204,7 @@ public partial class JobEditorViewModel : ObservableObject
                 Databases.Add(new DatabaseChoice
                 {
                     Name = database.Name,
-                    Size = Dialogs.Size(database.AllocatedBytes) + (database.IsOnline ? string.Empty : $" ({database.State})"),
+                    Size = Lang.Size(database.AllocatedBytes) + (database.IsOnline ? string.Empty : $" ({database.State})"),
                     IsSelected = selected.Contains(database.Name),
                 });
             }
