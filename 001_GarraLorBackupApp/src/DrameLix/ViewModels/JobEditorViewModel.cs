@@ -76,7 +76,7 @@ public sealed partial class DestinationRow : ObservableObject
         _ => 0,
       }
     };
-    row.KeepNumber = retention.Value > 1 ? retention.Value.ToString() : "7";
+    row.KeepNumber = retention.Mode is RetentionMode.KeepCount or RetentionMode.KeepDays ? retention.Value.ToString() : "7";
     return row;
   }
 

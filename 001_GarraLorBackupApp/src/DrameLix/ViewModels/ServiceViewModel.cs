@@ -26,7 +26,8 @@ public sealed partial class ServiceViewModel : ObservableObject
 
   public void Refresh()
   {
-    ServiceController? service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "GarraLorBackup");
+    ServiceController[] services = ServiceController.GetServices();
+    ServiceController? service = services.FirstOrDefault(s => s.ServiceName == "GarraLorBackup");
     IsInstalled = service is not null;
     Status = service is null
       ? Lang.T(@"The service is not installed", @"Servis nije instaliran")
@@ -38,6 +39,8 @@ public sealed partial class ServiceViewModel : ObservableObject
       : SchedulerInApp
         ? Lang.T(@"This program makes scheduled backups while it runs (icon in the notification area). Install the service to back up without anyone signed in.", @"Zakazane backupe radi ovaj program dok je pokrenut (ikona u traci obavijesti). Za rad bez prijavljenog korisnika instaliraj servis.")
         : Lang.T(@"Scheduled backups are not being made right now.", @"Zakazani backupi se trenutno ne rade.");
+    foreach (ServiceController each in services)
+      each.Dispose();
     using RegistryKey? key = Registry.CurrentUser.OpenSubKey(RunKey);
     _readingRegistry = true;
     StartWithWindows = key?.GetValue(RunValue) is not null;

@@ -43,7 +43,8 @@ public partial class App : System.Windows.Application
         }
         _model.Service.SchedulerInApp = RunsScheduler;
         _model.RefreshAll();
-        _lastSeen = new JobStateStore().Load().ToDictionary(kv => kv.Key, kv => kv.Value.LastFinishedUtc);
+        try { _lastSeen = new JobStateStore().Load().ToDictionary(kv => kv.Key, kv => kv.Value.LastFinishedUtc); }
+        catch (BackupException) { } // zakljucan tkogod pise
 
         // prati zavrsetak backupa (s diska, ne iz VM-a) i javi rezultat balonom
         _notifier = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };

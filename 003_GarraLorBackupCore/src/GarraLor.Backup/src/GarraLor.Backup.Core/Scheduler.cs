@@ -232,6 +232,11 @@ public sealed class JobStateStore
                 // Nije kritično: oštećeno stanje se zanemaruje.
                 return [];
             }
+            catch (IOException ex)
+            {
+                // Zaključana datoteka (netko upravo piše) javlja se kao greška backupa.
+                throw new BackupException(Lang.T($"The job state file cannot be read: {ex.Message}", $"Datoteka stanja poslova se ne može pročitati: {ex.Message}"), ex);
+            }
         }
     }
 
