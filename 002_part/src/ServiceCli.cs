@@ -203,7 +203,8 @@ IF IS_SRVROLEMEMBER('sysadmin', @login) <> 1
 			UseShellExecute = false
 		};
 		using System.Diagnostics.Process? process = System.Diagnostics.Process.Start(info);
-		string output = process!.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+		Task<string> errors = process!.StandardError.ReadToEndAsync();
+		string output = process.StandardOutput.ReadToEnd() + errors.Result;
 		process.WaitForExit();
 		if (process.ExitCode != 0)
 		{
