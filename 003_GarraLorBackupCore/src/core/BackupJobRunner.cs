@@ -112,6 +112,12 @@ public sealed class BackupJobRunner
             _log?.Write(Lang.T($"[{job.Name}] ERROR: {ex.Message}", $"[{job.Name}] GREŠKA: {ex.Message}"));
             return new JobRunResult(job.Name, false, null, Array.Empty<DestinationResult>(), ex.Message, watch.Elapsed);
         }
+        catch
+        {
+            // Otkazano ili druga greška: ni tada ne ostaju napola gotove kopije.
+            TryDeleteFolder(outputFolder);
+            throw;
+        }
 
         try
         {
