@@ -41,7 +41,7 @@ namespace GarraLor.Backup.Core
         Off,
         Daily,
         Monthly,
-        /// <summary>Repeats every <see cref="BackupSchedule.IntervalHours"/> hours — e.g. every 5 hours.</summary>
+        /// <summary>Repeats every <see cref="JobSchedule.EveryHours"/> hours — e.g. every 5 hours.</summary>
         Hourly
     }
 
