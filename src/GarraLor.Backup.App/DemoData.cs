@@ -1,3 +1,4 @@
+using GarraLor.Backup.Core;
 using GarraLor.Backup.Core.GoogleDrive;
 
 namespace GarraLor.Backup.App;
@@ -14,7 +15,7 @@ public static class DemoData
             new DriveBackupGroup(client.Item1, Enumerable.Range(0, 3).Select(i =>
             {
                 var timestamp = DateTime.Today.AddDays(-client.Item2 - i).AddHours(22);
-                var name = $"{client.Item1}__{timestamp:yyyy-MM-dd__HH-mm}.zip";
+                var name = BackupNaming.FileName(client.Item1, timestamp);
                 var file = new DriveFile($"demo-{name}", name, 25_000_000 + i * 100_000, timestamp.ToUniversalTime(),
                     account.Email, account.DisplayName, true, ["demo"]);
                 return new DriveBackup(account, file, client.Item1, timestamp, 1);

@@ -27,14 +27,12 @@ public sealed class DestinationConfig
 
     public override string ToString()
     {
-        var type = Type switch
+        return Type switch
         {
             LocalFolderType => Lang.T($"Folder {Path} ({Retention.Describe()})", $"Mapa {Path} ({Retention.Describe()})"),
             GoogleDriveType => $"Google Drive {Account}: {Path} ({Retention.Describe()})",
             _ => $"{Type} {Path}",
         };
-
-        return type;
     }
 }
 

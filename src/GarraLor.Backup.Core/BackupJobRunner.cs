@@ -41,8 +41,8 @@ public sealed class BackupJobRunner
     /// <summary>Izrađuje odredište prema njegovim postavkama (zadana tvornica odredišta).</summary>
     public static IBackupDestination CreateDestination(DestinationConfig config) => config.Type switch
     {
-        "local" => new LocalFolderDestination(config.Path),
-        "gdrive" => new GoogleDrive.GoogleDriveDestination(
+        DestinationConfig.LocalFolderType => new LocalFolderDestination(config.Path),
+        DestinationConfig.GoogleDriveType => new GoogleDrive.GoogleDriveDestination(
             config.Account, config.Path, new GoogleDrive.GoogleAccounts()),
         _ => throw new BackupException(Lang.T($"Unknown destination type '{config.Type}'.", $"Nepoznata vrsta odredišta '{config.Type}'.")),
     };

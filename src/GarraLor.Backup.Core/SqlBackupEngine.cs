@@ -35,10 +35,9 @@ public sealed class SqlBackupEngine
         EnsureLocal(server);
 
         // Which databases actually exist and are online?
-        var requested = request.Databases;
         var available = await SqlServerInspector.ListDatabasesAsync(connection, cancellationToken)
             .ConfigureAwait(false);
-        var databases = ResolveDatabases(requested, available);
+        var databases = ResolveDatabases(request.Databases, available);
 
         Directory.CreateDirectory(request.OutputFolder);
 

@@ -251,9 +251,8 @@ public sealed class WorkFolder : IDisposable
         // Under <c>ProgramData</c> the current user is granted full control of the
         // new folder, and the SQL Server service account may modify it, so both
         // sides can write and read the backup file.
-        string work = root;
         string path = Path.Combine(
-            work,
+            root,
             $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}");
         DirectoryInfo info = Directory.CreateDirectory(path);
 

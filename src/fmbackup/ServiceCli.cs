@@ -88,7 +88,7 @@ internal static class ServiceCli
 			.Select(j => j.Server);
 		IReadOnlyList<string> instances = options.Has("all-local")
 			? SqlServerInspector.ListLocalInstances()
-			: (IReadOnlyList<string>)Array.Empty<string>();
+			: Array.Empty<string>();
 		List<string> servers = jobServers.Concat(options.GetAll("sql")).Concat(instances)
 			.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 		foreach (string server in servers)

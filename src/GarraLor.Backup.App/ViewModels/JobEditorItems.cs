@@ -30,7 +30,7 @@ public sealed partial class DestinationRow : ObservableObject
     : ["Keep all backups", "Only the latest backup", "The latest N backups", "Backups from the last N days"];
 
   public required string Type { get; init; }
-  public bool IsDrive => Type == "gdrive";
+  public bool IsDrive => Type == DestinationConfig.GoogleDriveType;
   public string Title => IsDrive ? "Google Drive" : Lang.T("Folder", "Mapa");
   public IReadOnlyList<string> Accounts { get; init; } = [];
 

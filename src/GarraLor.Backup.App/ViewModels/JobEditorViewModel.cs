@@ -226,7 +226,7 @@ public partial class JobEditorViewModel : ObservableObject
     {
         var dialog = new Microsoft.Win32.OpenFolderDialog { Title = Lang.T("Folder for backups", "Mapa za backupe") };
         if (dialog.ShowDialog() == true)
-            Destinations.Add(new DestinationRow { Type = "local", Path = dialog.FolderName, KeepMode = 3, KeepNumber = "30" });
+            Destinations.Add(new DestinationRow { Type = DestinationConfig.LocalFolderType, Path = dialog.FolderName, KeepMode = 3, KeepNumber = "30" });
     }
 
     [RelayCommand]
@@ -240,7 +240,7 @@ public partial class JobEditorViewModel : ObservableObject
 
         var destination = new DestinationRow
         {
-            Type = "gdrive",
+            Type = DestinationConfig.GoogleDriveType,
             Accounts = _driveAccounts,
             Account = _driveAccounts[0],
             KeepMode = 2,

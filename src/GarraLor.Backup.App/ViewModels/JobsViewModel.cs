@@ -31,7 +31,7 @@ public sealed class JobRow
         : string.Join(", ", Job.Databases);
 
     public string Destinations => string.Join("\n", Job.Destinations.Select(d =>
-        d.Type == "gdrive"
+        d.Type == DestinationConfig.GoogleDriveType
             ? $"Google Drive ({d.Account}): {d.Path}"
             : d.Path));
 
@@ -41,7 +41,7 @@ public sealed class JobRow
         Databases + " · " + Schedule +
         (Job.Destinations.Count > 0
             ? " · " + string.Join(", ", Job.Destinations.Select(d =>
-                d.Type == "gdrive" ? "Google Drive" : Lang.T("folder", "mapa")).Distinct())
+                d.Type == DestinationConfig.GoogleDriveType ? "Google Drive" : Lang.T("folder", "mapa")).Distinct())
             : string.Empty);
 
     public string Next => Job.Schedule.Next(DateTime.Now) is { } next

@@ -74,9 +74,9 @@ public sealed class GoogleDriveDestination : IBackupDestination
             fileName,
             new Dictionary<string, string>
             {
-                ["fmbackup"] = "backup",
+                [GoogleDriveApi.AppMarkerKey] = "backup",
                 ["prefix"] = prefix,
-                ["timestamp"] = timestamp.ToString("yyyy-MM-dd__HH-mm", CultureInfo.InvariantCulture),
+                ["timestamp"] = timestamp.ToString(BackupNaming.TimestampFormat, CultureInfo.InvariantCulture),
                 ["machine"] = Environment.MachineName
             },
             sent =>
