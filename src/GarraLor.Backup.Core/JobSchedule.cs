@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace GarraLor.Backup.Core;
 
 /// <summary>
-/// Raspored jednog zadatka. Čist model â€” u timeru se računaju točke, ovdje se samo
+/// Raspored jednog zadatka. Čist model — u timeru se računaju točke, ovdje se samo
 /// provjerava i opisuje.
 /// </summary>
 /// <remarks>
@@ -14,7 +14,7 @@ namespace GarraLor.Backup.Core;
 /// </remarks>
 public sealed class JobSchedule
 {
-    /// <summary>Hrvatska kraÄ‡a imena, redom prema ugraÄ‘enom <c>DayOfWeek</c>.</summary>
+    /// <summary>Hrvatska kraća imena, redom prema ugrađenom <c>DayOfWeek</c>.</summary>
     private static readonly string[] DayNames = ["ned", "pon", "uto", "sri", "čet", "pet", "sub"];
 
     private static readonly string[] DayNamesEn = ["Sun", "Mon", "Tue", "Wed", "Thu", "Fri", "Sat"];
@@ -119,8 +119,8 @@ public sealed class JobSchedule
 
             case ScheduleKind.Monthly:
                 var last = DateTime.DaysInMonth(day.Year, day.Month);
-                // Preko broja dana taj dan postane zadnji u mjesecu: veljaÄŤa s 30. tako
-                // punja 28., a ne preskaÄŤe mjesec.
+                // Preko broja dana taj dan postane zadnji u mjesecu: veljača s 30. tako
+                // punja 28., a ne preskače mjesec.
                 if (!DaysOfMonth.Any(d => Math.Min(d, last) == day.Day))
                     return [];
                 return Times.Select(t => day + ParseTime(t));

@@ -3,8 +3,8 @@ using System.Globalization;
 namespace GarraLor.Backup.Core;
 
 /// <summary>
-/// İuvanje backupa (retention): koliko ih se drİŸi nakon sigurnosnog kopiranja. Rad
-/// ide po *prefiksu* â€” iza svakog zadatka drİŸi se zasebna serija.
+/// Čuvanje backupa (retention): koliko ih se drži nakon sigurnosnog kopiranja. Rad
+/// ide po *prefiksu* — iza svakog zadatka drži se zasebna serija.
 /// </summary>
 public sealed record RetentionPolicy(RetentionMode Mode, int Value = 0)
 {
@@ -68,12 +68,12 @@ public sealed record RetentionPolicy(RetentionMode Mode, int Value = 0)
     };
 }
 
-/// <summary>Koji se backupi İĄalju na brisanje â€” čist, pokusan algoritam.</summary>
+/// <summary>Koji se backupi šalju na brisanje — čist, pokusan algoritam.</summary>
 public static class RetentionPlanner
 {
     /// <summary>
-    /// Backupi za brisanje po pravilu uvanja. Rad ide *po prefiksu*; i njih se
-    /// slaİŸe po vremenu, nikad po imenu.
+    /// Backupi za brisanje po pravilu čuvanja. Rad ide *po prefiksu*; i njih se
+    /// slaže po vremenu, nikad po imenu.
     /// </summary>
     public static IReadOnlyList<StoredBackup> SelectForDeletion(
         IEnumerable<StoredBackup> backups,
@@ -98,8 +98,8 @@ public static class RetentionPlanner
             {
                 RetentionMode.KeepLast => newestFirst.Skip(1),
                 RetentionMode.KeepCount => newestFirst.Skip(policy.Value),
-                // Zadnji backup stoji i onda kad nije svjeİž — upravo onakav ne
-                // İŸeli se izgubiti.
+                // Zadnji backup stoji i onda kad nije svjež — upravo onakav ne
+                // želi se izgubiti.
                 RetentionMode.KeepDays => newestFirst.Skip(1).Where(b => b.Timestamp < now.AddDays(-policy.Value)),
                 _ => Array.Empty<StoredBackup>(),
             };
